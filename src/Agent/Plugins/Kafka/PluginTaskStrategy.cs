@@ -12,6 +12,7 @@ using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Config = Agent.Plugins.Kafka.Models.Config;
 
 namespace Agent.Plugins.Kafka
 {

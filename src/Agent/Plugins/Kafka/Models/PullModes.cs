@@ -18,5 +18,11 @@ public enum PullModes
     /// <summary>
     /// Set all existing in Kafka topic messages, ignoring checkpoints and cache
     /// </summary>
-    ForceAll
+    ForceAll,
+
+    /// <summary>
+    /// Current offset from committed; a partition read from offset 0 is moved to its end, so it
+    /// is not replayed from the start
+    /// </summary>
+    MonqAgentContinue
 };
