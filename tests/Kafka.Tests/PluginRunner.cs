@@ -43,16 +43,16 @@ public sealed class PluginRunner : TextWriter, ILoggerProvider, ILogger
     }
 
     /// <summary>
-    /// Waits for a log entry that contains the text, and gives the time it was logged.
+    /// Waits for a log entry, logged after the given time, that contains the text.
     /// </summary>
-    public TimeSpan Logged(string text, int seconds = 20)
+    public (TimeSpan At, string Text) Logged(string text, TimeSpan after = default, int seconds = 20)
     {
         var deadline = _clock.Elapsed + TimeSpan.FromSeconds(seconds);
         while (_clock.Elapsed < deadline)
         {
-            foreach (var entry in _log.Where(entry => entry.Text.Contains(text)))
+            foreach (var entry in _log.Where(entry => entry.At > after && entry.Text.Contains(text)))
             {
-                return entry.At;
+                return entry;
             }
             Thread.Sleep(50);
         }
