@@ -2,30 +2,27 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using Kafka;
 using Microsoft.Xna.Framework;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 namespace Kafka.Tests;
 
 /// <summary>
-/// Runs Game1 as Program does, on a thread of its own, in the X display the tests run in. Input
-/// comes from xdotool; the game's fields are read and set between its frames, on its thread.
+/// Runs Game1 as Program does, on a thread of its own, in the X display that the tests run in;
+/// MonoGame makes one game a process. Input comes from xdotool; the game's fields are read and set
+/// on its thread, after its Update.
 /// </summary>
 public sealed class GameRunner : IDisposable
 {
-    /// <summary>
-    /// MonoGame binds itself to the first thread that makes a game, so every game runs on this one.
-    /// </summary>
-    private static readonly BlockingCollection<Action> GameThread = StartGameThread();
-
-    private readonly ManualResetEventSlim _ended = new();
     private readonly ConcurrentQueue<(Func<bool> Done, TaskCompletionSource Result)> _waits = new();
+    private readonly ManualResetEventSlim _ended = new();
     private Game1 _game = null!;
 
     public GameRunner()
     {
         var started = new ManualResetEventSlim();
-        GameThread.Add(() =>
+        new Thread(() =>
         {
             try
             {
@@ -40,89 +37,88 @@ public sealed class GameRunner : IDisposable
             {
                 _ended.Set();
             }
-        });
+        }).Start();
         started.Wait();
         Frame(() => true);
     }
 
     public bool Exited => _ended.Wait(TimeSpan.FromSeconds(10));
 
-    /// <summary>
-    /// Waits for the first frame, after the game's Update, in which the condition holds.
-    /// </summary>
-    public void Frame(Func<bool> condition, int seconds = 10)
-    {
-        var result = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        _waits.Enqueue((condition, result));
-        Assert.True(result.Task.Wait(TimeSpan.FromSeconds(seconds)), "the game did not reach the expected frame");
-    }
-
-    public T Get<T>(string name) => (T)Field(name).GetValue(_game)!;
-
-    public void Set(string name, object value) => Frame(() =>
-    {
-        Field(name).SetValue(_game, value is string text && Field(name).FieldType.IsEnum
-            ? Enum.Parse(Field(name).FieldType, text) : value);
-        return true;
-    });
-
     public string State => Get<object>("gameState").ToString()!;
 
-    public void Press(string key)
-    {
-        Xdotool("mousemove", $"{_game.Window.ClientBounds.Center.X}", $"{_game.Window.ClientBounds.Center.Y}");
-        Xdotool("keydown", key);
-        Thread.Sleep(150);
-        Xdotool("keyup", key);
-        Thread.Sleep(100);
-    }
-
-    public void Click()
-    {
-        Xdotool("mousemove", $"{_game.Window.ClientBounds.Center.X}", $"{_game.Window.ClientBounds.Center.Y}");
-        Xdotool("mousedown", "1");
-        Thread.Sleep(150);
-        Xdotool("mouseup", "1");
-        Thread.Sleep(100);
-    }
-
     /// <summary>
-    /// The board as [x, y] cells: colour, or -1 where no piece is shown.
+    /// The board as [x, y] cells: the colour of the piece, or -1 where none is shown.
     /// </summary>
     public int[,] Board
     {
         get
         {
-            var board = new int[10, 10];
-            var data = Get<Array>("kafkaData");
+            var colours = Cells<int>("color");
+            var visible = Cells<bool>("visible");
             for (var x = 0; x < 10; x++)
             {
                 for (var y = 0; y < 10; y++)
                 {
-                    var cell = ((Array)data.GetValue(x)!).GetValue(y)!;
-                    board[x, y] = (bool)Cell(cell, "visible") ? (int)Cell(cell, "color") : -1;
+                    colours[x, y] = visible[x, y] ? colours[x, y] : -1;
                 }
             }
-            return board;
+            return colours;
         }
         set => Frame(() =>
         {
-            var data = Get<Array>("kafkaData");
-            for (var x = 0; x < 10; x++)
+            foreach (var (x, y, cell) in Pieces())
             {
-                for (var y = 0; y < 10; y++)
-                {
-                    var cell = ((Array)data.GetValue(x)!).GetValue(y)!;
-                    cell.GetType().GetField("visible")!.SetValue(cell, value[x, y] >= 0);
-                    cell.GetType().GetField("color")!.SetValue(cell, Math.Max(value[x, y], 0));
-                    cell.GetType().GetField("rotateX")!.SetValue(cell, Math.Max(value[x, y], 0) * 72f);
-                }
+                cell.GetType().GetField("visible")!.SetValue(cell, value[x, y] >= 0);
+                cell.GetType().GetField("color")!.SetValue(cell, Math.Max(value[x, y], 0));
+                cell.GetType().GetField("rotateX")!.SetValue(cell, Math.Max(value[x, y], 0) * 72f);
             }
             return true;
         });
     }
 
-    public static object Cell(object cell, string name) => cell.GetType().GetField(name)!.GetValue(cell)!;
+    public T[,] Cells<T>(string field)
+    {
+        var cells = new T[10, 10];
+        foreach (var (x, y, cell) in Pieces())
+        {
+            cells[x, y] = (T)cell.GetType().GetField(field)!.GetValue(cell)!;
+        }
+        return cells;
+    }
+
+    /// <summary>
+    /// Completes in the first frame in which the condition holds.
+    /// </summary>
+    public Task When(Func<bool> condition)
+    {
+        var result = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        _waits.Enqueue((condition, result));
+        return result.Task;
+    }
+
+    public static void Reached(Task frame)
+        => Assert.True(frame.Wait(TimeSpan.FromSeconds(10)), "the game did not reach the expected frame");
+
+    public void Frame(Func<bool> condition) => Reached(When(condition));
+
+    public T Get<T>(string name) => (T)Field(name).GetValue(_game)!;
+
+    public void Set(string name, object value) => Frame(() =>
+    {
+        var field = Field(name);
+        field.SetValue(_game, value is string text && field.FieldType.IsEnum ? Enum.Parse(field.FieldType, text) : value);
+        return true;
+    });
+
+    public void Call(string method) => Frame(() =>
+    {
+        typeof(Game1).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_game, null);
+        return true;
+    });
+
+    public void Press(string key) => Hold("keydown", key, "keyup", key);
+
+    public void Click() => Hold("mousedown", "1", "mouseup", "1");
 
     /// <summary>
     /// Posts the quit event that the window system sends when the game's window is closed.
@@ -150,21 +146,33 @@ public sealed class GameRunner : IDisposable
     [DllImport("SDL2-2.0.so.0")]
     private static extern int SDL_PushEvent(byte[] sdlEvent);
 
-    private static BlockingCollection<Action> StartGameThread()
-    {
-        var actions = new BlockingCollection<Action>();
-        new Thread(() =>
-        {
-            foreach (var action in actions.GetConsumingEnumerable())
-            {
-                action();
-            }
-        }) { IsBackground = true }.Start();
-        return actions;
-    }
-
     private static FieldInfo Field(string name)
         => typeof(Game1).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!;
+
+    private IEnumerable<(int X, int Y, object Cell)> Pieces()
+    {
+        var data = Get<Array>("kafkaData");
+        for (var x = 0; x < 10; x++)
+        {
+            for (var y = 0; y < 10; y++)
+            {
+                yield return (x, y, ((Array)data.GetValue(x)!).GetValue(y)!);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The game reads input once a frame, so a press is held across several frames.
+    /// </summary>
+    private void Hold(string down, string downArgument, string up, string upArgument)
+    {
+        var centre = _game.Window.ClientBounds.Center;
+        Xdotool("mousemove", $"{centre.X}", $"{centre.Y}");
+        Xdotool(down, downArgument);
+        Thread.Sleep(150);
+        Xdotool(up, upArgument);
+        Thread.Sleep(100);
+    }
 
     private static void Xdotool(params string[] arguments)
     {
@@ -189,4 +197,14 @@ public sealed class GameRunner : IDisposable
             }
         }
     }
+}
+
+/// <summary>
+/// Runs the game's tests in the order of their names, so that closing the window comes last.
+/// </summary>
+public class ByName : ITestCaseOrderer
+{
+    public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases)
+        where TTestCase : ITestCase
+        => testCases.OrderBy(testCase => testCase.TestMethod.Method.Name, StringComparer.Ordinal);
 }
