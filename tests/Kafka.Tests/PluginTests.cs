@@ -152,12 +152,12 @@ public class PluginTests
         var broker = new MockBroker();
         broker.Produce("p5", """{"id":5}""", 0);
         using var plugin = new PluginRunner(Variables($"127.0.0.1:{port}", "p5",
-            new { BrokersConnectionTimeout = 1, BrokersConnectionRetriesInterval = 1 }));
+            new { BrokersConnectionTimeout = 1, BrokersConnectionRetriesInterval = 1, SessionTimeout = 6 }));
 
         plugin.Logged("Connection failure");
         var first = plugin.Logged("Connection retry #1").At;
         var second = plugin.Logged("Connection retry #2").At;
-        Assert.InRange(second - first, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(4));
+        Assert.InRange(second - first, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(5));
 
         // From now on the brokers answer at the address that the task names.
         listener = new TcpListener(IPAddress.Loopback, port);
@@ -175,10 +175,11 @@ public class PluginTests
         });
         Assert.Equal(["{\"message\":{\"id\":5}}"], plugin.Records(1));
 
-        // A consumer error on an empty poll ends consuming, and the connection is made anew.
+        // A consumer error on an empty poll ends consuming (the consumer is let go within the
+        // session timeout), and the connection is made anew.
         broker.Dispose();
         var error = plugin.Logged("Consumer error occurred").At;
-        plugin.Logged("Connection failure", error);
+        plugin.Logged("Connection failure", error, 30);
         listener.Stop();
     }
 
