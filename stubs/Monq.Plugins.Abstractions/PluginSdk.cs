@@ -103,7 +103,6 @@ namespace Monq.Plugins.Abstractions.Extensions
         private static readonly JsonSerializerOptions Options = new()
         {
             PropertyNameCaseInsensitive = true,
-            NumberHandling = JsonNumberHandling.AllowReadingFromString,
             Converters = { new JsonStringEnumConverter() }
         };
 

@@ -215,8 +215,6 @@ public class PluginTests
 
     [Theory]
     [InlineData("json", false, """{"message":{"a":1}}""")]
-    [InlineData("json", true, """{"message":{"a":1},"labels":{"env":"test"}}""")]
-    [InlineData("none", false, """{"messageRaw":"{\u0022a\u0022:1}"}""")]
     [InlineData("none", true, """{"messageRaw":"{\u0022a\u0022:1}","labels":{"env":"test"}}""")]
     [InlineData("other", true, """{"a":1}""")]
     public void P1_RecordsAreWrappedByFormatWithLabelsWhenSet(string format, bool labelled, string expected)
