@@ -116,9 +116,9 @@ public sealed class GameRunner : IDisposable
         return true;
     });
 
-    public void Press(string key) => Hold("keydown", key, "keyup", key);
+    public void Press(string key) => Hold("keydown", "keyup", key);
 
-    public void Click() => Hold("mousedown", "1", "mouseup", "1");
+    public void Click() => Hold("mousedown", "mouseup", "1");
 
     /// <summary>
     /// Posts the quit event that the window system sends when the game's window is closed.
@@ -164,13 +164,13 @@ public sealed class GameRunner : IDisposable
     /// <summary>
     /// The game reads input once a frame, so a press is held across several frames.
     /// </summary>
-    private void Hold(string down, string downArgument, string up, string upArgument)
+    private void Hold(string down, string up, string argument)
     {
         var centre = _game.Window.ClientBounds.Center;
         Xdotool("mousemove", $"{centre.X}", $"{centre.Y}");
-        Xdotool(down, downArgument);
+        Xdotool(down, argument);
         Thread.Sleep(150);
-        Xdotool(up, upArgument);
+        Xdotool(up, argument);
         Thread.Sleep(100);
     }
 

@@ -26,18 +26,14 @@ public class PluginTests
         return variables;
     }
 
+    private static IConsumer<Ignore, string> Group(MockBroker broker, string group)
+        => new ConsumerBuilder<Ignore, string>(
+            new ConsumerConfig { BootstrapServers = broker.BootstrapServers, GroupId = group }).Build();
+
     private static long Committed(MockBroker broker, string group, string topic)
     {
-        using var consumer = new ConsumerBuilder<Ignore, string>(
-            new ConsumerConfig { BootstrapServers = broker.BootstrapServers, GroupId = group }).Build();
+        using var consumer = Group(broker, group);
         return consumer.Committed([new TopicPartition(topic, 0)], TimeSpan.FromSeconds(10))[0].Offset.Value;
-    }
-
-    private static void Commit(MockBroker broker, string group, string topic, long offset)
-    {
-        using var consumer = new ConsumerBuilder<Ignore, string>(
-            new ConsumerConfig { BootstrapServers = broker.BootstrapServers, GroupId = group }).Build();
-        consumer.Commit([new TopicPartitionOffset(topic, 0, offset)]);
     }
 
     [Fact]
@@ -90,7 +86,8 @@ public class PluginTests
         var variables = Variables(broker.BootstrapServers, "p3", new { PullMode = mode });
         if (committed)
         {
-            Commit(broker, (string)variables["GroupId"], "p3", 2);
+            using var consumer = Group(broker, (string)variables["GroupId"]);
+            consumer.Commit([new TopicPartitionOffset("p3", 0, 2)]);
         }
 
         using var plugin = new PluginRunner(variables);
