@@ -41,6 +41,8 @@ public class PluginTests
     {
         using var broker = new MockBroker();
         broker.Produce("p1", """{"id":1}""", 0);
+        // A message with no value, such as a deletion marker on a compacted topic.
+        broker.Produce("p1", null!, 0);
         broker.Produce("p1", """{"id":2}""", 0);
         var variables = Variables(broker.BootstrapServers, "p1", new { Labels = new { env = "test" } });
         variables.Remove("GroupId");
@@ -53,11 +55,11 @@ public class PluginTests
             plugin.Records(2));
         // Stored offsets are committed by the client's automatic commit, every 5 s.
         var deadline = DateTime.UtcNow.AddSeconds(15);
-        while (Committed(broker, (string)variables["AgentName"], "p1") != 2 && DateTime.UtcNow < deadline)
+        while (Committed(broker, (string)variables["AgentName"], "p1") != 3 && DateTime.UtcNow < deadline)
         {
             Thread.Sleep(500);
         }
-        Assert.Equal(2, Committed(broker, (string)variables["AgentName"], "p1"));
+        Assert.Equal(3, Committed(broker, (string)variables["AgentName"], "p1"));
     }
 
     [Fact]

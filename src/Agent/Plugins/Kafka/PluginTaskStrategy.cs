@@ -208,6 +208,14 @@ namespace Agent.Plugins.Kafka
                         result.Offset,
                         result.Message.Timestamp.UnixTimestampMs);
 
+                    // A message with no value, such as a deletion marker, has nothing to write;
+                    // only its offset is stored.
+                    if (result.Message.Value == null)
+                    {
+                        consumer.StoreOffset(result);
+                        continue;
+                    }
+
                     var msg = Encoding.UTF8.GetBytes(result.Message.Value);
                     await bufferInput.Write(msg, cancellationToken);
 
@@ -303,6 +311,7 @@ namespace Agent.Plugins.Kafka
                     SaslSecurityMechanisms.Plain => Confluent.Kafka.SaslMechanism.Plain,
                     SaslSecurityMechanisms.ScramSha256 => Confluent.Kafka.SaslMechanism.ScramSha256,
                     SaslSecurityMechanisms.ScramSha512 => Confluent.Kafka.SaslMechanism.ScramSha512,
+                    SaslSecurityMechanisms.OAuthBearer => Confluent.Kafka.SaslMechanism.OAuthBearer,
                     _ => throw new NotSupportedException(config.Security.SaslMechanism.ToString())
                 };
 

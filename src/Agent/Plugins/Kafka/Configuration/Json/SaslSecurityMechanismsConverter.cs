@@ -19,6 +19,7 @@ public class SaslSecurityMechanismsConverter : JsonConverter<SaslSecurityMechani
             "plain" => SaslSecurityMechanisms.Plain,
             "scram-sha-256" => SaslSecurityMechanisms.ScramSha256,
             "scram-sha-512" => SaslSecurityMechanisms.ScramSha512,
+            "oauthbearer" => SaslSecurityMechanisms.OAuthBearer,
             _ => throw new NotSupportedException("Unknown value: " + reader.GetString())
         };
     }
