@@ -136,6 +136,9 @@ namespace Kafka
 		/// </summary>
 		protected override void LoadContent()
         {
+            // base.Initialize calls this again after a clear; what was made the first time is kept.
+            if (spriteBatch != null)
+                return;
             // Create a new SpriteBatch, which can be used to draw textures.
             spriteBatch = new SpriteBatch(GraphicsDevice);
             kafkaModel = Content.Load<Model>("Kafka"); // カフカモデルのインポート
