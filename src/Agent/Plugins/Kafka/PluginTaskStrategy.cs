@@ -1,3 +1,4 @@
+using Agent.Plugins.Kafka.Configuration;
 using Agent.Plugins.Kafka.Extensions;
 using Agent.Plugins.Kafka.Models;
 using Confluent.Kafka;
@@ -29,12 +30,12 @@ namespace Agent.Plugins.Kafka
         private const string PropertyMessageRaw = "messageRaw";
         private const string PropertyMessage = "message";
 
-        private static readonly string[] _supportedFormats = [MessageFormatRaw, "json"];
+        private static readonly string[] _supportedFormats = [MessageFormatRaw, Constants.BufferSettings.Formats.Json];
         /// <summary>
         /// Filled by the consumer error callback and cleared before every poll, so a non-empty bag
         /// means an error arrived during the latest Consume.
         /// </summary>
-        private readonly ConcurrentBag<(ErrorCode Code, string reason)> _errors = [];
+        private readonly ConcurrentBag<(ErrorCode Code, string Reason)> _errors = [];
 
         public PluginTaskStrategy(IProxyServiceProvider proxyServiceProvider)
         {
@@ -64,7 +65,7 @@ namespace Agent.Plugins.Kafka
 
             // The "raw" format is passed to the buffer and Parse as "none", which is the key Parse
             // uses for the messageRaw wrapper.
-            var format = config.Format == MessageFormatRaw ? "none" : config.Format;
+            var format = config.Format == MessageFormatRaw ? Constants.BufferSettings.Formats.None : config.Format;
             var bufferInputSettings = GetBufferInputSettings(config, format, callback);
 
             using var bufferInput = _dataBuffer.InitInput(bufferInputSettings);
@@ -92,7 +93,7 @@ namespace Agent.Plugins.Kafka
                         // after a consume break happens at once.
                         await Task.Delay(TimeSpan.FromSeconds(retryWaitingTime), cancellationToken);
                         _logger.LogInformation("Connection retry #{Attempt}...", retry);
-                        retryWaitingTime *= 2;
+                        retryWaitingTime *= Constants.ConnectionRetryMultiplier;
                     }
 
                     using var adminClient =
@@ -133,7 +134,7 @@ namespace Agent.Plugins.Kafka
                 .SetLogHandler(OnConsumerLogHandler)
                 .SetErrorHandler(OnConsumerErrorHandler)
                 .SetPartitionsAssignedHandler(OnConsumerPartitionsAssignedHandler)
-                .SetPartitionsLostHandler(OnSetPartitionsLostHandler)
+                .SetPartitionsLostHandler(OnConsumerPartitionsLostHandler)
                 .Build();
             try
             {
@@ -150,7 +151,7 @@ namespace Agent.Plugins.Kafka
                     // leave the loop.
                     _errors.Clear();
 
-                    var result = consumer.Consume(500);
+                    var result = consumer.Consume(Constants.ConsumeTimeoutMilliseconds);
 
                     if (result == null)
                     {
@@ -216,8 +217,7 @@ namespace Agent.Plugins.Kafka
                         continue;
                     }
 
-                    var msg = Encoding.UTF8.GetBytes(result.Message.Value);
-                    await bufferInput.Write(msg, cancellationToken);
+                    await bufferInput.Write(Encoding.UTF8.GetBytes(result.Message.Value), cancellationToken);
 
                     // The offset is stored only after the buffer write succeeded, since automatic
                     // offset store is turned off.
@@ -330,7 +330,7 @@ namespace Agent.Plugins.Kafka
             }
         }
 
-        private void OnSetPartitionsLostHandler(IConsumer<Ignore, string> consumer, List<TopicPartitionOffset> offsets)
+        private void OnConsumerPartitionsLostHandler(IConsumer<Ignore, string> consumer, List<TopicPartitionOffset> offsets)
         {
             foreach (var offset in offsets)
             {
@@ -340,12 +340,12 @@ namespace Agent.Plugins.Kafka
 
         private void OnConsumerLogHandler(IConsumer<Ignore, string> consumer, LogMessage logMessage)
         {
-            if (logMessage.Facility == "HEARTBEAT")
+            if (logMessage.Facility == Constants.ConfluentKafka.Logging.Heartbeat)
             {
                 _logger.LogDebug("{HeartbeatMessage}", logMessage.Message);
             }
 
-            if (logMessage.Facility == "SESSTMOUT")
+            if (logMessage.Facility == Constants.ConfluentKafka.Logging.SessionTimeout)
             {
                 _logger.LogDebug("{SessionTimeout}", logMessage.Message);
             }
@@ -363,7 +363,7 @@ namespace Agent.Plugins.Kafka
         private static BufferInputSettings GetBufferInputSettings(Config config, string format,
             Func<IDictionary<string, object>, Task<IDictionary<string, object>>> callback)
         {
-            var settings = new BufferInputSettings(
+            return new BufferInputSettings(
                 config.BufferInputName ?? $"kafka.{config.TaskId}",
                 config.StreamKey,
                 config.BufferType,
@@ -374,8 +374,6 @@ namespace Agent.Plugins.Kafka
                 ChunkSize = config.ChunkSize,
                 HandleRecord = record => Task.FromResult(Parse(record, format, config.Labels))
             };
-
-            return settings;
         }
 
         /// <summary>
@@ -386,12 +384,12 @@ namespace Agent.Plugins.Kafka
         {
             var record = format switch
             {
-                "json" =>
+                Constants.BufferSettings.Formats.Json =>
                     new JsonObject
                     {
                         [PropertyMessage] = JsonNode.Parse(data)?.AsObject()
                     },
-                "none" => new JsonObject
+                Constants.BufferSettings.Formats.None => new JsonObject
                 {
                     [PropertyMessageRaw] = Encoding.UTF8.GetString(data)
                 },
@@ -457,9 +455,9 @@ namespace Agent.Plugins.Kafka
             }
 
             // At most 16 topics are accepted.
-            if (config.Topics.Count() > 16)
+            if (config.Topics.Count() > Constants.TopicMaxCount)
             {
-                throw new PluginNotConfiguredException($"Parameter '{nameof(Config.Topics)}' cannot contain more than {16} items.");
+                throw new PluginNotConfiguredException($"Parameter '{nameof(Config.Topics)}' cannot contain more than {Constants.TopicMaxCount} items.");
             }
 
             if (!_supportedFormats.Contains(config.Format))

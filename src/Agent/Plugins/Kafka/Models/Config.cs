@@ -1,3 +1,5 @@
+using Agent.Plugins.Kafka.Configuration;
+
 namespace Agent.Plugins.Kafka.Models
 {
     /// <summary>
@@ -10,8 +12,8 @@ namespace Agent.Plugins.Kafka.Models
         public long TaskId { get; set; }
 
         public string StreamKey { get; set; } = string.Empty;
-        public string BufferType { get; set; } = "filesystem";
-        public string Format { get; set; } = "json";
+        public string BufferType { get; set; } = Constants.BufferSettings.Types.Filesystem;
+        public string Format { get; set; } = Constants.BufferSettings.Formats.Json;
         public int ChunkSize { get; set; } = 32768;
 
         /// <summary>
