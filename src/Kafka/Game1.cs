@@ -320,13 +320,13 @@ namespace Kafka
                 for (int j = -1; j <= 1; j++)
                 {
                     int indexX = (int)squarePos.X + i; // X方向位置
-                    int indexZ = (int)squarePos.Y + j; // Z方向位置
-                    if (indexX >= 0 && indexX < X_MAX && indexZ >= 0 && indexZ < Y_MAX)
+                    int indexY = (int)squarePos.Y + j; // Y方向位置
+                    if (indexX >= 0 && indexX < X_MAX && indexY >= 0 && indexY < Y_MAX)
                     {
-                        ++kafkaData[indexX][indexZ].color; // 色変更
-                        if (kafkaData[indexX][indexZ].color >= COLOR_MAX)
+                        ++kafkaData[indexX][indexY].color; // 色変更
+                        if (kafkaData[indexX][indexY].color >= COLOR_MAX)
                         {
-                            kafkaData[indexX][indexZ].color = 0; // 色を0にする
+                            kafkaData[indexX][indexY].color = 0; // 色を0にする
                         }
                     }
                 }
@@ -641,7 +641,7 @@ namespace Kafka
                     effect.View = Matrix.CreateLookAt(new Vector3(6.2f, 4.5f, 130f), new Vector3(6.2f, 4.5f, 0.0f), Vector3.Up);
                     // 射影行列の設定
                     effect.Projection = Matrix.CreatePerspectiveFieldOfView(MathHelper.ToRadians(5f),
-                        (float)GraphicsDevice.Viewport.Width / (float)GraphicsDevice.Viewport.Height, 1, 200);
+                        (float)GraphicsDevice.Viewport.Width / GraphicsDevice.Viewport.Height, 1, 200);
                 }
             }
         }
