@@ -211,13 +211,10 @@ namespace Agent.Plugins.Kafka
 
                     // A message with no value, such as a deletion marker, has nothing to write;
                     // only its offset is stored.
-                    if (result.Message.Value == null)
+                    if (result.Message.Value != null)
                     {
-                        consumer.StoreOffset(result);
-                        continue;
+                        await bufferInput.Write(Encoding.UTF8.GetBytes(result.Message.Value), cancellationToken);
                     }
-
-                    await bufferInput.Write(Encoding.UTF8.GetBytes(result.Message.Value), cancellationToken);
 
                     // The offset is stored only after the buffer write succeeded, since automatic
                     // offset store is turned off.
